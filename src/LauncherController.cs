@@ -230,7 +230,7 @@ namespace Mineza.Launcher {
 
             // Carry the site into the new installation: it's the same
             // website the launcher came from.
-            String extra = this.options.SiteGiven ? CommandLine.Join( "--site", this.site.Site.AbsoluteUri.TrimEnd( '/' ) ) : "";
+            String extra = this.options.SiteGiven ? CommandLine.Join( new[] { "--site", this.site.Site.AbsoluteUri.TrimEnd( '/' ) } ) : "";
             // Only file errors are caught, so the user can pick another folder; anything else
             // reaches RunCoreAsync as a failure.
             try {

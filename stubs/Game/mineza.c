@@ -1,0 +1,2 @@
+/* SKELETON: to be written. */
+int main(void) { return 0; }

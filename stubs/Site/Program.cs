@@ -1,0 +1,2 @@
+// SKELETON: to be written.
+namespace Mineza.StandIn.Site { public static class Program { public static int Main(string[] args) { return 0; } } }
