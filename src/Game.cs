@@ -93,9 +93,11 @@ namespace Mineza.Launcher
         /// <summary>The game's own folder inside the one picked, e.g. Programs gives Programs\Mineza.</summary>
         public static string TargetFor(string folder)
         {
-            string full = Path.GetFullPath(folder).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
-            return string.Equals(Path.GetFileName(full), "Mineza", StringComparison.OrdinalIgnoreCase)
-                ? full : Path.Combine(full, "Mineza");
+            string full = Path.GetFullPath(folder);
+            // Trimmed only to compare, so a drive root like C:\ stays rooted.
+            string trimmed = full.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
+            return string.Equals(Path.GetFileName(trimmed), "Mineza", StringComparison.OrdinalIgnoreCase)
+                ? trimmed : Path.Combine(full, "Mineza");
         }
 
         /// <summary>Copies the launcher into folder and makes its shortcuts; answers the copy's path.</summary>
