@@ -111,7 +111,9 @@ namespace Mineza.Launcher
 
             Shortcut(Environment.GetFolderPath(Environment.SpecialFolder.Desktop), installed, extraArguments, log);
             string startMenu = Environment.GetFolderPath(Environment.SpecialFolder.StartMenu);
-            Shortcut(startMenu.Length == 0 ? "" : Path.Combine(startMenu, "Programs"), installed, extraArguments, log);
+            // Mono has no Start Menu: the folder comes back empty.
+            if (startMenu.Length == 0) log.Warn("no Start Menu shortcut made: this system has no Start Menu");
+            else Shortcut(Path.Combine(startMenu, "Programs"), installed, extraArguments, log);
             return installed;
         }
 
@@ -124,11 +126,6 @@ namespace Mineza.Launcher
         // is needed.
         static void Shortcut(string where, string target, string arguments, Log log)
         {
-            if (where.Length == 0)
-            {
-                log.Warn("no shortcut made for " + target + ": this system has no such folder");
-                return;
-            }
             object shell = null;
             object link = null;
             try
