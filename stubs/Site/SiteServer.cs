@@ -51,19 +51,34 @@ namespace Mineza.StandIn.Site
 
         public Uri Start(int port = 0)
         {
-            // HttpListener can't take port 0, so a free port is found first.
-            if (port == 0)
+            // HttpListener can't take port 0, so a free port is found first; another server started
+            // at the same moment may take it, so a few are tried.
+            for (int attempt = 1; ; attempt++)
             {
-                var probe = new TcpListener(IPAddress.Loopback, 0);
-                probe.Start();
-                port = ((IPEndPoint)probe.LocalEndpoint).Port;
-                probe.Stop();
+                int chosen = port != 0 ? port : FreePort();
+                listener = new HttpListener();
+                listener.Prefixes.Add("http://127.0.0.1:" + chosen + "/");
+                try
+                {
+                    listener.Start();
+                }
+                catch (HttpListenerException) when (port == 0 && attempt < 5)
+                {
+                    listener.Close();
+                    continue;
+                }
+                Task.Run(AcceptAsync);
+                return new Uri("http://127.0.0.1:" + chosen);
             }
-            listener = new HttpListener();
-            listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
-            listener.Start();
-            Task.Run(AcceptAsync);
-            return new Uri("http://127.0.0.1:" + port);
+        }
+
+        static int FreePort()
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            return port;
         }
 
         public void Dispose()
