@@ -252,8 +252,10 @@ namespace Mineza.StandIn.Site
             byte[] gz = Pack(path, full).Gz;
             if (Damaged.Contains(path))
             {
+                // The gzip header's time stamp is changed: the bytes still unpack to the right file,
+                // so only the compressed size and hash in the manifest can tell.
                 gz = (byte[])gz.Clone();
-                gz[gz.Length / 2] ^= 0x5a;
+                gz[4] ^= 0x5a;
             }
             return new Answer(200, "application/gzip", gz);
         }
