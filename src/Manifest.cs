@@ -253,7 +253,9 @@ namespace Mineza.Launcher
       // The path is checked before joining, and the full result is checked again against the
       // folder.
       string full = System.IO.Path.GetFullPath(folder + Check(path).Replace('/', '\\'));
-      if (!full.StartsWith(folder, StringComparison.OrdinalIgnoreCase))
+      // The folder goes through GetFullPath too, so both sides use the same separators (Mono with
+      // MONO_IOMAP turns backslashes into '/').
+      if (!full.StartsWith(System.IO.Path.GetFullPath(folder), StringComparison.OrdinalIgnoreCase))
       {
         throw new FormatException("unsafe path \"" + path + "\": outside the install folder");
       }

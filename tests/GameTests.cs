@@ -6,44 +6,97 @@ using Xunit;
 
 namespace Mineza.Launcher.Tests
 {
-    public class GameTests : IDisposable
+    public class GameTests
     {
-        readonly string temp = Path.Combine(Path.GetTempPath(), "mineza-game-" + Guid.NewGuid().ToString("N"));
-
-        public void Dispose()
+        static async Task Until(Func<bool> condition)
         {
-            try { Directory.Delete(temp, true); } catch (IOException) { }
+            var clock = Stopwatch.StartNew();
+            while (!condition() && clock.Elapsed < TimeSpan.FromSeconds(15)) await Task.Delay(50);
         }
 
-        static string StandIn
+        [Fact]
+        public async Task FirstInstallCopiesTheLauncherAndRestartsTheCopy()
         {
-            get { return Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "stand-ins", "Mineza.exe"); }
+            using (var site = new TestSite())
+            {
+                string launcher = Path.Combine(site.Temp("downloads"), "MinezaSetup.exe");
+                File.Copy(Path.Combine(site.ReleaseFolder, "Mineza Launcher.exe"), launcher);
+                LauncherController controller = site.Controller(null, launcher);
+                await controller.StartAsync();
+                Assert.Equal(PrimaryAction.FirstInstall, controller.View.Action);
+                string picked = site.Temp("Programs");
+                controller.ChooseFolder(picked);
+                Assert.Equal(Path.Combine(picked, "Mineza"), controller.View.Folder);
+
+                await controller.PrimaryAsync();
+                string installed = Path.Combine(picked, "Mineza", "Mineza Launcher.exe");
+                Assert.Equal(File.ReadAllBytes(launcher), File.ReadAllBytes(installed));
+                Assert.True(FirstInstall.IsInstallation(Path.Combine(picked, "Mineza")));
+                Assert.False(FirstInstall.IsInstallation(Path.GetDirectoryName(launcher)));
+                Assert.Equal(installed, controller.Restart.FileName);
+                Assert.Equal("--site " + site.Address.AbsoluteUri.TrimEnd('/') + " --install", controller.Restart.Arguments);
+            }
+        }
+
+        [Fact]
+        public async Task DevelopmentPlayStartsTheGameAndChecksAgainOnceItCloses()
+        {
+            using (var site = new TestSite())
+            {
+                string installDir = site.Temp("install");
+                LauncherController controller = site.Controller(installDir, null, "--dev-no-guardian");
+                try
+                {
+                    await controller.StartAsync();
+                    await controller.PrimaryAsync(); // installs
+                    await controller.PrimaryAsync(); // signs in, then plays
+                    Assert.Equal("Development run: Mineza started WITHOUT the Blackbeard Guardian.", controller.View.Status);
+                    string run = Path.Combine(installDir, "Game", "game-run.txt");
+                    await Until(() => File.Exists(run));
+                    string given = File.ReadAllText(run);
+                    Assert.Contains("site=" + site.Address.AbsoluteUri.TrimEnd('/') + "\n", given);
+                    Assert.Contains("player=" + site.Server.PlayerName + "\n", given);
+                    Assert.Matches("launch_code=[^\n]+\n", given);
+                    Assert.True(Game.IsRunning(installDir));
+
+                    File.WriteAllText(Path.Combine(installDir, "Game", "close"), "");
+                    await Until(() => controller.View.Status == "Mineza is up to date.");
+                    Assert.Equal("Mineza is up to date.", controller.View.Status);
+                    Assert.False(Game.IsRunning(installDir));
+                    Assert.Contains("game closed (exit code 0)", File.ReadAllText(site.Data.LogFile));
+                }
+                finally
+                {
+                    // A game left running by a failure would never end.
+                    using (Process left = Game.FindRunning(installDir)) left?.Kill();
+                }
+            }
         }
 
         [Fact]
         public async Task ARunningGameStopsARepair()
         {
-            string installDir = Path.Combine(temp, "Mineza");
-            string exe = InstallFolder.GameExePath(installDir);
-            Directory.CreateDirectory(Path.GetDirectoryName(exe));
-            File.Copy(StandIn, exe);
-            var data = new DataFolder(Path.Combine(temp, "data"));
-            var controller = new LauncherController(LauncherOptions.Parse(new string[0]), installDir, exe, data,
-                new SiteClient(new Uri(LauncherOptions.DefaultSite)), new Log(data.LogFile), url => { });
-            using (Process game = Process.Start(CommandLine.StartInfo(exe, new string[0])))
+            using (var site = new TestSite())
             {
-                try
+                string installDir = site.Temp("install");
+                string exe = InstallFolder.GameExePath(installDir);
+                Directory.CreateDirectory(Path.GetDirectoryName(exe));
+                File.Copy(Path.Combine(site.ReleaseFolder, "Game", "Mineza.exe"), exe);
+                LauncherController controller = site.Controller(installDir);
+                using (Process game = Process.Start(CommandLine.StartInfo(exe, new string[0])))
                 {
-                    await controller.RepairAsync();
-                    Assert.Equal("Close Mineza first: its files can't be repaired while it runs.", controller.View.Status);
-                }
-                finally
-                {
-                    game.Kill();
-                    game.WaitForExit();
+                    try
+                    {
+                        await controller.RepairAsync();
+                        Assert.Equal("Close Mineza first: its files can't be repaired while it runs.", controller.View.Status);
+                    }
+                    finally
+                    {
+                        game.Kill();
+                        game.WaitForExit();
+                    }
                 }
             }
-            Assert.False(Game.IsRunning(installDir));
         }
     }
 }

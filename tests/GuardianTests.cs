@@ -1,6 +1,10 @@
 using System;
+using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace Mineza.Launcher.Tests
@@ -50,6 +54,86 @@ namespace Mineza.Launcher.Tests
             Assert.Throws<GuardianException>(() => Frame(handle: 0));
             // Caught while the fields are being written: no partial frame comes back either.
             Assert.Throws<GuardianException>(() => Frame(arguments: "-fast\n-cheat"));
+        }
+    
+        // An installed copy of the release, and its signed manifest.
+        static async Task<FilesManifest> Install(TestSite site, string installDir)
+        {
+            foreach (string file in Directory.GetFiles(site.ReleaseFolder, "*", SearchOption.AllDirectories))
+            {
+                string copy = Path.Combine(installDir, file.Substring(site.ReleaseFolder.Length + 1));
+                Directory.CreateDirectory(Path.GetDirectoryName(copy));
+                File.Copy(file, copy);
+            }
+            var client = new SiteClient(site.Address);
+            LatestRelease latest = await client.GetLatestAsync(CancellationToken.None);
+            return await client.GetManifestAsync(latest.Manifest, CancellationToken.None);
+        }
+
+        static PlayTicket Ticket(FilesManifest manifest)
+        {
+            return new PlayTicket
+            {
+                Account = new Account("Ada", "token", "ada"), Binding = LaunchBinding.Create(), LaunchGrant = Grant,
+                BbssRequired = true, BbssProfile = "driverless-v1", BbssMode = "legacy_launcher_authenticated",
+                BbssApiOrigin = manifest.BbssApiOrigin, BbssBuildId = manifest.BuildId,
+                BbssExpiresAt = DateTimeOffset.UtcNow.AddMinutes(5).ToString("o"),
+            };
+        }
+
+        // The guardian stand-in runs under Mono here ("mono .../BlackbeardGuardian.exe"), so it is
+        // found by its command line; on Windows by its image.
+        static bool Running(string guardian)
+        {
+            if (Directory.Exists("/proc"))
+                return Directory.GetDirectories("/proc").Any(d =>
+                {
+                    try { return File.ReadAllText(Path.Combine(d, "cmdline")).Contains(guardian); }
+                    catch (Exception e) when (e is IOException || e is UnauthorizedAccessException) { return false; }
+                });
+            return Process.GetProcessesByName("BlackbeardGuardian").Any(p =>
+            {
+                try { return string.Equals(p.MainModule.FileName, guardian, StringComparison.OrdinalIgnoreCase); }
+                catch (Exception e) when (e is InvalidOperationException || e is System.ComponentModel.Win32Exception) { return false; }
+            });
+        }
+
+        [Fact]
+        public async Task StartRefusesADamagedGuardianBeforeStartingIt()
+        {
+            using (var site = new TestSite())
+            {
+                string installDir = site.Temp("install");
+                FilesManifest manifest = await Install(site, installDir);
+                string guardian = Path.Combine(installDir, "BlackbeardGuardian.exe");
+                byte[] bytes = File.ReadAllBytes(guardian);
+                bytes[bytes.Length / 2] ^= 1;
+                File.WriteAllBytes(guardian, bytes);
+
+                var refused = Assert.Throws<GuardianException>(() => GuardianProtocol.Start(installDir, manifest, Ticket(manifest), site.Address));
+                // The file check comes before the guardian starts; a started one fails otherwise.
+                Assert.Equal("The Blackbeard Guardian is missing or damaged. Repair Mineza before launching.", refused.Message);
+                Assert.False(File.Exists(Path.Combine(installDir, "Game", "game-run.txt")));
+            }
+        }
+
+        [Fact]
+        public async Task StartAgainstTheGuardianEndsInAnErrorWithTheGuardianGone()
+        {
+            using (var site = new TestSite())
+            {
+                string installDir = site.Temp("install");
+                FilesManifest manifest = await Install(site, installDir);
+                var clock = Stopwatch.StartNew();
+                // Under Mono the secret pipe never reaches the guardian (shared/NOTES.md), so the
+                // protected start can't finish on this machine: it must fail, fast and cleanly.
+                var failed = Assert.Throws<GuardianException>(() => GuardianProtocol.Start(installDir, manifest, Ticket(manifest), site.Address));
+                Assert.Equal("Blackbeard Guardian closed its local secret channel.", failed.Message);
+                Assert.True(clock.Elapsed < TimeSpan.FromSeconds(10));
+                string guardian = Path.Combine(installDir, "BlackbeardGuardian.exe");
+                SpinWait.SpinUntil(() => !Running(guardian), 5000);
+                Assert.False(Running(guardian));
+            }
         }
     }
 }

@@ -36,9 +36,12 @@ int main(int argc, char **argv)
         n += snprintf(text + n, sizeof text - n, i > 1 ? " %s" : "%s", argv[i]);
     if (n < (int)sizeof text) snprintf(text + n, sizeof text - n, "\n");
 
-    snprintf(path, sizeof path, "%s/game-run.txt", folder);
+    /* Written aside and renamed, so a reader never sees half of it. */
+    char done[4200];
+    snprintf(path, sizeof path, "%s/game-run.txt.tmp", folder);
+    snprintf(done, sizeof done, "%s/game-run.txt", folder);
     FILE *out = fopen(path, "w");
-    if (out) { fputs(text, out); fclose(out); }
+    if (out) { fputs(text, out); fclose(out); rename(path, done); }
     fputs(text, stdout);
     fflush(stdout);
 
