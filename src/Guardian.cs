@@ -97,7 +97,9 @@ namespace Mineza.Launcher
         /// <summary>Takes over key: it is wiped when the channel is disposed.</summary>
         public static GuardianChannel Connect(byte[] suffix, byte[] key, string agentInstanceId)
         {
-            var pipe = new NamedPipeClientStream(".", "bbss-" + BitConverter.ToString(suffix).Replace("-", "").ToLowerInvariant(), PipeDirection.InOut);
+            var pipe = new NamedPipeClientStream(".", "bbss-" + BitConverter.ToString(suffix).Replace("-", "").ToLowerInvariant(),
+                // Asynchronous, so that disposing the channel ends a read still waiting on it.
+                PipeDirection.InOut, PipeOptions.Asynchronous);
             var channel = new GuardianChannel(pipe, key);
             try
             {
@@ -127,7 +129,8 @@ namespace Mineza.Launcher
             {
                 while (pipe.Read(buffer, 0, buffer.Length) > 0) { }
             }
-            catch (Exception error) when (error is IOException || error is ObjectDisposedException || error is InvalidOperationException)
+            catch (Exception error) when (error is IOException || error is ObjectDisposedException
+                || error is InvalidOperationException || error is OperationCanceledException)
             {
             }
         }

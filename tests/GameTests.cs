@@ -87,6 +87,8 @@ namespace Mineza.Launcher.Tests
                 {
                     try
                     {
+                        // Once it has written this, it runs as Mineza.exe.
+                        await Until(() => File.Exists(Path.Combine(installDir, "Game", "game-run.txt")));
                         await controller.RepairAsync();
                         Assert.Equal("Close Mineza first: its files can't be repaired while it runs.", controller.View.Status);
                     }

@@ -7,7 +7,8 @@
 //     HMAC-SHA256 of the agent instance id (tag 3) under the key, answering the byte 1;
 //   - starts the game of tag 5 (after checking it against tag 6) in the folder of tag 7 with the
 //     arguments of tag 8 and its own environment;
-//   - prints the BBSS_READY_V1 line and stays until the game exits.
+//   - prints the BBSS_READY_V1 line and stays until the game exits, passing the game's output on
+//     to its standard error.
 // Any failure goes to standard error with a non-zero exit code. Under Mono the handle of tag 12
 // never reaches this process (the runtime closes it), so there it ends at that step.
 using System;
@@ -79,13 +80,21 @@ namespace Mineza.StandIn.Guardian
                     sha256 = BitConverter.ToString(sha.ComputeHash(file)).Replace("-", "").ToLowerInvariant();
                 if (sha256 != Text(fields[6])) return Fail("the game is not the one the launcher named");
 
+                // The game's output goes to standard error: standard output carries only the
+                // ready line the launcher reads.
                 var info = new ProcessStartInfo(gameExe, Text(fields[8]))
                 {
                     UseShellExecute = false,
                     WorkingDirectory = Text(fields[7]),
+                    RedirectStandardOutput = true,
+                    RedirectStandardError = true,
                 };
                 using (Process game = Process.Start(info))
                 {
+                    game.OutputDataReceived += (sender, line) => { if (line.Data != null) Console.Error.WriteLine(line.Data); };
+                    game.ErrorDataReceived += (sender, line) => { if (line.Data != null) Console.Error.WriteLine(line.Data); };
+                    game.BeginOutputReadLine();
+                    game.BeginErrorReadLine();
                     Console.Out.WriteLine("BBSS_READY_V1 game_pid=" + game.Id + " windows_session_id=" + game.SessionId
                         + " protocol=1 mode=legacy_launcher_authenticated");
                     Console.Out.Flush();
