@@ -39,6 +39,24 @@ namespace Mineza.Launcher.Tests
         }
 
         [Fact]
+        public async Task FirstInstallIntoAFolderThatCantBeMadeAsksForAnother()
+        {
+            using (var site = new TestSite())
+            {
+                LauncherController controller = site.Controller(null);
+                await controller.StartAsync();
+                // A file where the folder should go: the copy fails as on a folder that can't be written.
+                string blocked = Path.Combine(site.Temp("picked"), "Mineza");
+                File.WriteAllText(blocked, "");
+                controller.ChooseFolder(blocked);
+                await controller.PrimaryAsync();
+                Assert.Equal("Mineza can't be installed in " + blocked + ". Choose another folder.", controller.View.Status);
+                Assert.Null(controller.Restart);
+                Assert.Equal(PrimaryAction.FirstInstall, controller.View.Action);
+            }
+        }
+
+        [Fact]
         public async Task DevelopmentPlayStartsTheGameAndChecksAgainOnceItCloses()
         {
             using (var site = new TestSite())
