@@ -602,7 +602,7 @@ internal sealed class MainForm : Form
     {
         // GetDpiForWindow is missing from older user32, and the runtime's DeviceDpi is used then.
         try { return (int)GetDpiForWindow(Handle); }
-        catch (EntryPointNotFoundException) { return DeviceDpi; }
+        catch (EntryPointNotFoundException) { using var screen = Graphics.FromHwnd(Handle); return (int)screen.DpiX; }
     }
 
     // ---- Paint helpers --------------------------------------------------------------------
