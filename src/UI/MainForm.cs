@@ -355,9 +355,8 @@ internal sealed class MainForm : Form
         // strip of it.
         if (backdrop != null)
         {
-            // SourceCopy writes the opaque backdrop straight over the buffer without blending, so
-            // stale pixels in the clip are fully replaced.
-            g.CompositingMode = CompositingMode.SourceCopy;
+            // The backdrop is opaque, so it fully replaces stale pixels in the clip. (SourceCopy
+            // did the same on Windows, but under Mono it draws nothing at all.)
             g.DrawImage(backdrop,
                 new Rectangle(Point.Empty, backdrop.Size), 0, 0, backdrop.Width, backdrop.Height,
                 GraphicsUnit.Pixel);
