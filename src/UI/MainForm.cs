@@ -599,7 +599,7 @@ internal sealed class MainForm : Form
 
     private int WindowDpi()
     {
-        // GetDpiForWindow is missing from older user32, and the runtime's DeviceDpi is used then.
+        // GetDpiForWindow is missing from older user32, and the screen's own dpi is read then.
         try { return (int)GetDpiForWindow(Handle); }
         catch (EntryPointNotFoundException) { using var screen = Graphics.FromHwnd(Handle); return (int)screen.DpiX; }
     }
