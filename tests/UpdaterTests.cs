@@ -1,0 +1,226 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
+using Xunit;
+
+namespace Mineza.Launcher.Tests
+{
+    // Installing, updating and repairing the game, and the launcher replacing itself, against the
+    // website stand-in.
+    public class UpdaterTests : IDisposable
+    {
+        readonly TestSite site = new TestSite();
+
+        public void Dispose()
+        {
+            site.Dispose();
+        }
+
+        string Released(string path)
+        {
+            return Path.Combine(site.ReleaseFolder, path);
+        }
+
+        string Installed(string folder, string path)
+        {
+            return Path.Combine(folder, path);
+        }
+
+        // Random bytes, so they don't shrink when the site compresses them.
+        void AddToRelease(string path, int size, int seed)
+        {
+            var bytes = new byte[size];
+            new Random(seed).NextBytes(bytes);
+            Directory.CreateDirectory(Path.GetDirectoryName(Released(path)));
+            File.WriteAllBytes(Released(path), bytes);
+        }
+
+        void AssertSameAsRelease(string folder, string path)
+        {
+            Assert.Equal(File.ReadAllBytes(Released(path)), File.ReadAllBytes(Installed(folder, path)));
+        }
+
+        async Task<LauncherController> InstallAsync(string folder)
+        {
+            LauncherController controller = site.Controller(folder);
+            await controller.StartAsync();
+            await controller.PrimaryAsync();
+            return controller;
+        }
+
+        [Fact]
+        public async Task InstallFetchesTheReleaseIntoAnEmptyFolder()
+        {
+            AddToRelease("Game/data.pak", 50000, 1);
+            string folder = site.Temp("install");
+            LauncherController controller = site.Controller(folder);
+
+            await controller.StartAsync();
+            Assert.StartsWith("Ready to install Mineza: ", controller.View.Status);
+            Assert.Equal(PrimaryAction.Install, controller.View.Action);
+
+            await controller.PrimaryAsync();
+            Assert.Equal("Mineza is installed. Sign in to play.", controller.View.Status);
+            Assert.Equal(site.Server.Version, controller.View.InstalledText);
+            Assert.Equal(site.Server.Version, controller.View.LatestText);
+            AssertSameAsRelease(folder, "Game/Mineza.exe");
+            AssertSameAsRelease(folder, "Game/data.pak");
+            Assert.Empty(Directory.GetFiles(folder, "*.part", SearchOption.AllDirectories));
+        }
+
+        [Fact]
+        public async Task UpdateFetchesOnlyTheChangedFile()
+        {
+            AddToRelease("Game/data.pak", 50000, 1);
+            AddToRelease("Game/other.pak", 50000, 2);
+            string folder = site.Temp("install");
+            await InstallAsync(folder);
+            DateTime untouched = File.GetLastWriteTimeUtc(Installed(folder, "Game/other.pak"));
+
+            AddToRelease("Game/data.pak", 50000, 3);
+            site.Server.Version = "2.0";
+            LauncherController controller = site.Controller(folder);
+            await controller.StartAsync();
+            Assert.StartsWith("Update available: 1 file, ", controller.View.Status);
+            Assert.Equal(PrimaryAction.Update, controller.View.Action);
+
+            await controller.PrimaryAsync();
+            Assert.Equal("Update complete. Mineza is up to date.", controller.View.Status);
+            Assert.Equal("2.0", controller.View.InstalledText);
+            AssertSameAsRelease(folder, "Game/data.pak");
+            Assert.Equal(untouched, File.GetLastWriteTimeUtc(Installed(folder, "Game/other.pak")));
+        }
+
+        [Fact]
+        public async Task RepairRehashesEveryFileAndRestoresTheDamagedOne()
+        {
+            AddToRelease("Game/data.pak", 50000, 1);
+            string folder = site.Temp("install");
+            LauncherController controller = await InstallAsync(folder);
+
+            // Same size and the same write time: only hashing every file again finds it.
+            string damaged = Installed(folder, "Game/data.pak");
+            DateTime written = File.GetLastWriteTimeUtc(damaged);
+            AddToRelease("Game/scratch", 50000, 9);
+            File.Copy(Released("Game/scratch"), damaged, true);
+            File.Delete(Released("Game/scratch"));
+            File.SetLastWriteTimeUtc(damaged, written);
+
+            await controller.RepairAsync();
+            Assert.Equal("Repaired 1 file. Mineza is up to date.", controller.View.Status);
+            AssertSameAsRelease(folder, "Game/data.pak");
+
+            await controller.RepairAsync();
+            Assert.Equal("Every file checked: nothing to repair.", controller.View.Status);
+        }
+
+        [Fact]
+        public async Task CancelKeepsFinishedFilesAndInstallThenFetchesTheRest()
+        {
+            const int count = 8;
+            for (int i = 0; i < count; i++) { AddToRelease("Game/pak" + i + ".bin", 1000000, i); }
+            string folder = site.Temp("install");
+            LauncherController controller = site.Controller(folder);
+            await controller.StartAsync();
+            // Cancels once the download itself (not the check) reports progress.
+            controller.Changed += () =>
+            {
+                if (controller.View.ProgressText != null && controller.View.Progress > 0) { controller.Cancel(); }
+            };
+
+            await controller.PrimaryAsync();
+            Assert.Equal("Download paused. Files already downloaded are kept.", controller.View.Status);
+            // Every release file but the launcher, which is never fetched.
+            string[] files = Directory.GetFiles(site.ReleaseFolder, "*", SearchOption.AllDirectories)
+                .Select(f => f.Substring(site.ReleaseFolder.Length + 1)).Where(f => f != "Mineza Launcher.exe").ToArray();
+            string[] kept = files.Select(f => Installed(folder, f)).Where(File.Exists).ToArray();
+            Assert.InRange(kept.Length, 1, files.Length - 1);
+            DateTime[] keptWritten = kept.Select(File.GetLastWriteTimeUtc).ToArray();
+            Assert.Empty(Directory.GetFiles(folder, "*.part", SearchOption.AllDirectories));
+
+            var resumed = site.Controller(folder);
+            await resumed.StartAsync();
+            string statuses = "";
+            resumed.Changed += () => statuses += resumed.View.Status + "\n";
+            await resumed.PrimaryAsync();
+            Assert.Equal("Mineza is installed. Sign in to play.", resumed.View.Status);
+            Assert.Contains(" of " + Format.Count(files.Length - kept.Length, "file"), statuses);
+            Assert.Equal(keptWritten, kept.Select(File.GetLastWriteTimeUtc).ToArray());
+        }
+
+        [Fact]
+        public async Task ADamagedDownloadIsRefusedAndNotMovedIntoPlace()
+        {
+            string folder = site.Temp("install");
+            site.Server.Damaged.Add("Game/Mineza.exe");
+            LauncherController controller = site.Controller(folder);
+            await controller.StartAsync();
+
+            await controller.PrimaryAsync();
+            Assert.Equal("A file from " + site.Address.Authority + " arrived damaged. Try again later.", controller.View.Status);
+            Assert.Equal(Tone.Bad, controller.View.StatusTone);
+            Assert.False(File.Exists(Installed(folder, "Game/Mineza.exe")));
+            Assert.Empty(Directory.GetFiles(folder, "*.part", SearchOption.AllDirectories));
+        }
+
+        [Fact]
+        public async Task AKeptFileThatExistsIsLeftAlone()
+        {
+            AddToRelease("Game/settings.ini", 100, 1);
+            site.Server.Keep.Add("Game/settings.ini");
+            string folder = site.Temp("install");
+            Directory.CreateDirectory(Installed(folder, "Game"));
+            File.WriteAllText(Installed(folder, "Game/settings.ini"), "the player's own settings");
+
+            LauncherController controller = await InstallAsync(folder);
+            Assert.Equal("Mineza is installed. Sign in to play.", controller.View.Status);
+            Assert.Equal("the player's own settings", File.ReadAllText(Installed(folder, "Game/settings.ini")));
+
+            await controller.RepairAsync();
+            Assert.Equal("Every file checked: nothing to repair.", controller.View.Status);
+        }
+
+        [Fact]
+        public async Task ALauncherThatDiffersReplacesItselfAndRestarts()
+        {
+            string folder = site.Temp("install");
+            await InstallAsync(folder);
+            string launcher = Installed(folder, "Mineza Launcher.exe");
+            using (var release = File.Open(Released("Mineza Launcher.exe"), FileMode.Append)) { release.WriteByte(0); }
+
+            LauncherController controller = site.Controller(folder, launcher);
+            await controller.StartAsync();
+            Assert.NotNull(controller.Restart);
+            Assert.EndsWith("--updated", controller.Restart.Arguments);
+            Assert.Equal(File.ReadAllBytes(Released("Mineza Launcher.exe")), File.ReadAllBytes(launcher));
+            Assert.True(File.Exists(SelfUpdate.OldPath(launcher)));
+
+            LauncherController restarted = site.Controller(folder, launcher, "--updated");
+            await restarted.StartAsync();
+            Assert.Null(restarted.Restart);
+            Assert.Equal("Launcher updated. Mineza is up to date.", restarted.View.Status);
+        }
+
+        [Fact]
+        public async Task HeadlessUpdateInstallsAndFailsWithoutTheSite()
+        {
+            string folder = site.Temp("install");
+            string launcher = Installed(folder, "Mineza Launcher.exe");
+            Directory.CreateDirectory(folder);
+            File.Copy(Released("Mineza Launcher.exe"), launcher);
+            var updater = new Updater(new SiteClient(site.Address), folder, launcher, site.Data, site.Log);
+
+            Assert.Equal(HeadlessOutcome.UpToDate, await HeadlessUpdate.RunAsync(updater, false, site.Log));
+            AssertSameAsRelease(folder, "Game/Mineza.exe");
+            AssertSameAsRelease(folder, "BlackbeardGuardian.exe");
+
+            site.Server.Dispose();
+            Assert.Equal(HeadlessOutcome.Failed, await HeadlessUpdate.RunAsync(updater, false, site.Log));
+            LauncherController controller = site.Controller(folder, launcher);
+            await controller.StartAsync();
+            Assert.Equal("Couldn't reach " + site.Address.Authority + ", so updates weren't checked. You can still play.",
+                controller.View.Status);
+        }
+    }
+}
