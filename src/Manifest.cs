@@ -249,10 +249,10 @@ namespace Mineza.Launcher
     {
       // The trailing backslash keeps a sibling like "Game2" from passing a prefix check for
       // "Game".
-      string folder = System.IO.Path.GetFullPath(root).TrimEnd('\\') + "\\";
+      string folder = System.IO.Path.GetFullPath(root).TrimEnd(System.IO.Path.DirectorySeparatorChar) + System.IO.Path.DirectorySeparatorChar;
       // The path is checked before joining, and the full result is checked again against the
       // folder.
-      string full = System.IO.Path.GetFullPath(folder + Check(path).Replace('/', '\\'));
+      string full = System.IO.Path.GetFullPath(folder + Check(path).Replace('/', System.IO.Path.DirectorySeparatorChar));
       if (!full.StartsWith(folder, StringComparison.OrdinalIgnoreCase))
       {
         throw new FormatException("unsafe path \"" + path + "\": outside the install folder");

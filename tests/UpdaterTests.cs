@@ -99,20 +99,21 @@ namespace Mineza.Launcher.Tests
             string folder = site.Temp("install");
             LauncherController controller = await InstallAsync(folder);
 
-            // Same size and the same write time: only hashing every file again finds it.
+            // A whole-second write time survives being set again on any file system.
             string damaged = Installed(folder, "Game/data.pak");
-            DateTime written = File.GetLastWriteTimeUtc(damaged);
-            AddToRelease("Game/scratch", 50000, 9);
-            File.Copy(Released("Game/scratch"), damaged, true);
-            File.Delete(Released("Game/scratch"));
+            var written = new DateTime(2026, 1, 1, 0, 0, 0, DateTimeKind.Utc);
             File.SetLastWriteTimeUtc(damaged, written);
+            await controller.RepairAsync();
+            Assert.Equal("Every file checked: nothing to repair.", controller.View.Status);
 
+            // Same size and the same write time: only hashing every file again finds it.
+            byte[] bytes = File.ReadAllBytes(damaged);
+            bytes[0] ^= 1;
+            File.WriteAllBytes(damaged, bytes);
+            File.SetLastWriteTimeUtc(damaged, written);
             await controller.RepairAsync();
             Assert.Equal("Repaired 1 file. Mineza is up to date.", controller.View.Status);
             AssertSameAsRelease(folder, "Game/data.pak");
-
-            await controller.RepairAsync();
-            Assert.Equal("Every file checked: nothing to repair.", controller.View.Status);
         }
 
         [Fact]
@@ -123,10 +124,11 @@ namespace Mineza.Launcher.Tests
             string folder = site.Temp("install");
             LauncherController controller = site.Controller(folder);
             await controller.StartAsync();
-            // Cancels once the download itself (not the check) reports progress.
+            // Cancels once the download has finished a file.
             controller.Changed += () =>
             {
-                if (controller.View.ProgressText != null && controller.View.Progress > 0) { controller.Cancel(); }
+                string status = controller.View.Status;
+                if (status.StartsWith("Installing Mineza… ") && !status.StartsWith("Installing Mineza… 0 ")) { controller.Cancel(); }
             };
 
             await controller.PrimaryAsync();
