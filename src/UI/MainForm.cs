@@ -355,9 +355,8 @@ internal sealed class MainForm : Form
         // strip of it.
         if (backdrop != null)
         {
-            // SourceCopy writes the opaque backdrop straight over the buffer without blending, so
-            // stale pixels in the clip are fully replaced.
-            g.CompositingMode = CompositingMode.SourceCopy;
+            // The backdrop is opaque, so it fully replaces stale pixels in the clip. (SourceCopy
+            // did the same on Windows, but under Mono it draws nothing at all.)
             g.DrawImage(backdrop,
                 new Rectangle(Point.Empty, backdrop.Size), 0, 0, backdrop.Width, backdrop.Height,
                 GraphicsUnit.Pixel);
@@ -600,9 +599,9 @@ internal sealed class MainForm : Form
 
     private int WindowDpi()
     {
-        // GetDpiForWindow is missing from older user32, and the runtime's DeviceDpi is used then.
+        // GetDpiForWindow is missing from older user32, and the screen's own dpi is read then.
         try { return (int)GetDpiForWindow(Handle); }
-        catch (EntryPointNotFoundException) { return DeviceDpi; }
+        catch (EntryPointNotFoundException) { using var screen = Graphics.FromHwnd(Handle); return (int)screen.DpiX; }
     }
 
     // ---- Paint helpers --------------------------------------------------------------------
