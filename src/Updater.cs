@@ -258,7 +258,13 @@ namespace Mineza.Launcher
             }
             if (File.Exists(target)) { File.Replace(part, target, null); }
             else { File.Move(part, target); }
+            // Under Mono a new file has no executable bit, and the game (a native program there)
+            // couldn't be started.
+            if (Path.DirectorySeparatorChar == '/' && target.EndsWith(".exe", StringComparison.OrdinalIgnoreCase)) { chmod(target, 0x1ED); }
         }
+
+        [System.Runtime.InteropServices.DllImport("libc")]
+        static extern int chmod(string path, uint mode);
 
         // Unpacks into part while checking the compressed bytes (gzSize, gzSha256) and the
         // unpacked ones (size, sha256); part is removed unless both match.
