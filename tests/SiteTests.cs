@@ -10,16 +10,18 @@ namespace Mineza.Launcher.Tests
 {
     public class SiteTests
     {
-        // Until main has the Updater and Game, these drive SignInFlow and SiteClient directly; the
-        // controller versions replace them then.
         [Fact]
         public async Task SignInIsKeptForTheNextStart()
         {
             using (var site = new TestSite())
             {
-                var account = await new SignInFlow(new SiteClient(site.Address)).RunAsync(Browse, CancellationToken.None);
-                new TokenStore(site.Data.TokenFile).Save(account);
-                Assert.Equal("Ada", new TokenStore(site.Data.TokenFile).Load().PlayerName);
+                string dir = Installed(site);
+                var seen = await SignInAsync(site, dir);
+                Assert.Contains(("Signed in as Ada.", Tone.Good), seen);
+
+                var next = site.Controller(dir);
+                await next.StartAsync();
+                Assert.Equal("Ada", next.View.PlayerName);
             }
         }
 
@@ -29,8 +31,12 @@ namespace Mineza.Launcher.Tests
             using (var site = new TestSite())
             {
                 site.Server.RefuseSignIn = true;
-                var refused = await Assert.ThrowsAsync<SignInFailedException>(() => new SignInFlow(new SiteClient(site.Address)).RunAsync(Browse, CancellationToken.None));
-                Assert.Equal("Sign-in was cancelled.", refused.Message);
+                var controller = site.Controller(Installed(site));
+                await controller.StartAsync();
+                await controller.PrimaryAsync();
+                Assert.Equal("Sign-in was cancelled. Try again.", controller.View.Status);
+                Assert.Equal(Tone.Bad, controller.View.StatusTone);
+                Assert.Null(controller.View.PlayerName);
             }
         }
 
@@ -39,10 +45,18 @@ namespace Mineza.Launcher.Tests
         {
             using (var site = new TestSite())
             {
-                var client = new SiteClient(site.Address);
-                var account = await new SignInFlow(client).RunAsync(Browse, CancellationToken.None);
-                await client.SignOutAsync(account.Token, CancellationToken.None);
-                await Assert.ThrowsAsync<InvalidTokenException>(() => client.PlayAsync(account.Token, LaunchBinding.Create(), CancellationToken.None, true));
+                string dir = Installed(site);
+                await SignInAsync(site, dir);
+                string token = new TokenStore(site.Data.TokenFile).Load().Token;
+
+                var controller = site.Controller(dir);
+                await controller.StartAsync();
+                await controller.SignOutAsync();
+
+                Assert.Equal("Signed out.", controller.View.Status);
+                Assert.Null(new TokenStore(site.Data.TokenFile).Load());
+                await Assert.ThrowsAsync<InvalidTokenException>(() =>
+                    new SiteClient(site.Address).PlayAsync(token, LaunchBinding.Create(), CancellationToken.None, true));
             }
         }
 
@@ -51,16 +65,19 @@ namespace Mineza.Launcher.Tests
         {
             using (var site = new TestSite())
             {
+                string dir = Installed(site);
+                var before = site.Controller(dir);
+                await before.StartAsync();
+                Assert.Equal("Mineza is up to date.", before.View.Status);
                 site.Server.TamperManifest = true;
-                var client = new SiteClient(site.Address);
-                await Assert.ThrowsAsync<FormatException>(() => client.GetLatestAsync(CancellationToken.None));
-                await Assert.ThrowsAsync<FormatException>(() => client.GetManifestAsync("files-1.0.0.json", CancellationToken.None));
+                var controller = site.Controller(dir);
+                await controller.StartAsync();
+                Assert.Equal(site.Address.Authority + " sent update information the launcher can't read, so updates weren't checked. You can still play.",
+                    controller.View.Status);
+                Assert.Equal(Tone.Bad, controller.View.StatusTone);
+                // The files manifest is checked by itself too, not only through latest.json.
+                await Assert.ThrowsAsync<FormatException>(() => new SiteClient(site.Address).GetManifestAsync("files-1.0.0.json", CancellationToken.None));
             }
-        }
-
-        static void Browse(Uri address)
-        {
-            Task.Run(async () => { using (var browser = new HttpClient()) { (await browser.GetAsync(address)).Dispose(); } });
         }
 
         [Fact]
@@ -94,6 +111,36 @@ namespace Mineza.Launcher.Tests
                 await controller.RefreshServerAsync();
                 Assert.Equal("SERVER OFFLINE", controller.View.ServerText);
             }
+        }
+
+        // An install folder holding the release as it is served: up to date, so the button signs in.
+        static string Installed(TestSite site)
+        {
+            string dir = site.Temp("install");
+            foreach (string file in Directory.GetFiles(site.ReleaseFolder, "*", SearchOption.AllDirectories))
+            {
+                string target = dir + file.Substring(site.ReleaseFolder.Length);
+                Directory.CreateDirectory(Path.GetDirectoryName(target));
+                File.Copy(file, target);
+            }
+            return dir;
+        }
+
+        // Signs in through the button; the launch that follows a sign-in is cancelled before it starts.
+        static async Task<List<(string, Tone)>> SignInAsync(TestSite site, string dir)
+        {
+            var controller = site.Controller(dir);
+            var seen = new List<(string, Tone)>();
+            controller.Changed += () =>
+            {
+                seen.Add((controller.View.Status, controller.View.StatusTone));
+                if (controller.View.Status == "Signed in as Ada.") { controller.Cancel(); }
+            };
+            await controller.StartAsync();
+            Assert.Equal("Mineza is up to date.", controller.View.Status);
+            Assert.Equal(PrimaryAction.SignIn, controller.View.Action);
+            await controller.PrimaryAsync();
+            return seen;
         }
     }
 }
