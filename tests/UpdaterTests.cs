@@ -231,21 +231,18 @@ namespace Mineza.Launcher.Tests
         [Fact]
         public void HeadlessUpdateInstallsAndFailsWithoutTheSite()
         {
+            string folder = site.Temp("install");
+            string[] arguments = { "--headless-update", "--install-dir", folder, "--data-dir", site.Temp("headless"),
+                "--site", site.Address.AbsoluteUri.TrimEnd('/') };
+            Assert.Equal(0, Program.Main(arguments));
+            AssertSameAsRelease(folder, "Game/Mineza.exe");
+            AssertSameAsRelease(folder, "BlackbeardGuardian.exe");
+
+            site.Server.Dispose();
+            Assert.NotEqual(0, Program.Main(arguments));
             UiThread.Run(async () =>
             {
-                string folder = site.Temp("install");
-                string launcher = Installed(folder, "Mineza Launcher.exe");
-                Directory.CreateDirectory(folder);
-                File.Copy(Released("Mineza Launcher.exe"), launcher);
-                var updater = new Updater(new SiteClient(site.Address), folder, launcher, site.Data, site.Log);
-
-                Assert.Equal(HeadlessOutcome.UpToDate, await HeadlessUpdate.RunAsync(updater, false, site.Log));
-                AssertSameAsRelease(folder, "Game/Mineza.exe");
-                AssertSameAsRelease(folder, "BlackbeardGuardian.exe");
-
-                site.Server.Dispose();
-                Assert.Equal(HeadlessOutcome.Failed, await HeadlessUpdate.RunAsync(updater, false, site.Log));
-                LauncherController controller = site.Controller(folder, launcher);
+                LauncherController controller = site.Controller(folder);
                 await controller.StartAsync();
                 Assert.Equal("Couldn't reach " + site.Address.Authority + ", so updates weren't checked. You can still play.",
                     controller.View.Status);
