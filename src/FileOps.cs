@@ -59,8 +59,14 @@ namespace Mineza.Launcher
         {
             string temporary = path + ".tmp";
             File.WriteAllBytes(temporary, bytes);
-            if (File.Exists(path)) { File.Replace(temporary, path, null); }
-            else { File.Move(temporary, path); }
+            MoveIntoPlace(temporary, path);
+        }
+
+        // Takes the place of path, whether or not a file is there yet.
+        public static void MoveIntoPlace(string source, string path)
+        {
+            if (File.Exists(path)) { File.Replace(source, path, null); }
+            else { File.Move(source, path); }
         }
     }
 }

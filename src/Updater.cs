@@ -256,8 +256,7 @@ namespace Mineza.Launcher
                     await Task.Delay(TimeSpan.FromSeconds(attempt), cancel).ConfigureAwait(false);
                 }
             }
-            if (File.Exists(target)) { File.Replace(part, target, null); }
-            else { File.Move(part, target); }
+            FileOps.MoveIntoPlace(part, target);
             // Under Mono a new file has no executable bit, and the game (a native program there)
             // couldn't be started.
             if (Path.DirectorySeparatorChar == '/' && target.EndsWith(".exe", StringComparison.OrdinalIgnoreCase)) { chmod(target, 0x1ED); }
