@@ -547,8 +547,9 @@ internal sealed class MainForm : Form
     {
         var bytes = await cover.RefreshAsync();
         var fresh = Decode(bytes);
-        // Undecodable or missing fresh art keeps the current image, and a closed form is left
-        // alone.
+        // Undecodable or missing fresh art keeps the current image; a closed form is left alone
+        // and the fresh image is let go.
+        if (IsDisposed) fresh?.Dispose();
         if (fresh == null || IsDisposed) return;
 
         coverImage?.Dispose();
