@@ -175,8 +175,8 @@ namespace Mineza.Launcher
                     child.Stdout, Utf8, false, 1024, true);
                 // Stderr is drained from the start so the guardian can never block on a full error
                 // pipe while the launcher waits for it.
-                Thread drainer = new Thread(delegate () { Drain(error); });
-                drainer.IsBackground = true; drainer.Start();
+                Thread errorDrainer = new Thread(delegate () { Drain(error); });
+                errorDrainer.IsBackground = true; errorDrainer.Start();
                 child.Stdin.Write(frame, 0, frame.Length);
                 child.Stdin.Flush();
                 // Closing stdin marks the end of the frame for the guardian.
@@ -230,7 +230,7 @@ namespace Mineza.Launcher
                     // file.
                     using (Process current = Process.GetCurrentProcess())
                     if (child.Process.HasExited || gameProcess.HasExited
-                        || gameProcess.SessionId != (int)session
+                        || gameProcess.SessionId != session
                         || child.Process.SessionId != gameProcess.SessionId
                         || current.SessionId != gameProcess.SessionId
                         || !string.Equals(Path.GetFullPath(
@@ -249,11 +249,11 @@ namespace Mineza.Launcher
                 }
                 // Stdout keeps being drained after the ready line so later output can't block the
                 // guardian.
-                Thread drainer2 = new Thread(delegate ()
+                Thread outputDrainer = new Thread(delegate ()
                 {
                     Drain(output);
                 });
-                drainer2.IsBackground = true; drainer2.Start();
+                outputDrainer.IsBackground = true; outputDrainer.Start();
                 return new GuardianLaunch(child, gameProcess, channel);
             }
             catch (GuardianException)
@@ -367,8 +367,8 @@ namespace Mineza.Launcher
             try
             {
                 ReadExact(stream, header, 15000);
-                if (header[0] != (byte)'B' || header[1] != (byte)'B'
-                    || header[2] != (byte)'L' || header[3] != (byte)'1'
+                if (header[0] != 'B' || header[1] != 'B'
+                    || header[2] != 'L' || header[3] != '1'
                     || header[4] != 1 || header[5] != 0 || header[6] != 0
                     || header[7] != 0
                     || header[8] != 48 || header[9] != 0 || header[10] != 0
