@@ -64,7 +64,7 @@ namespace Mineza.Launcher {
                     // UTF-8 without a byte order mark, so files joined by appending never carry a
                     // BOM in the middle.
                     File.AppendAllText( this.path, line.ToString(), new UTF8Encoding( false ) );
-                } catch( Exception error2 ) when( error2 is IOException || error2 is UnauthorizedAccessException ) {
+                } catch( Exception writeError ) when( writeError is IOException || writeError is UnauthorizedAccessException ) {
                     // the log is the last thing worth failing over
                 }
             }

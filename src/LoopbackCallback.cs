@@ -252,10 +252,10 @@ namespace Mineza.Launcher
         + "Content-Security-Policy: default-src 'none'; style-src 'unsafe-inline'\r\n"
         + "Connection: close\r\n\r\n";
       // One buffer holds the ASCII head followed by the body bytes.
-      byte[] headBytes = new byte[Encoding.ASCII.GetByteCount(head) + body.Length];
-      Encoding.ASCII.GetBytes(head, 0, head.Length, headBytes, 0);
-      Buffer.BlockCopy(body, 0, headBytes, headBytes.Length - body.Length, body.Length);
-      return headBytes;
+      byte[] response = new byte[Encoding.ASCII.GetByteCount(head) + body.Length];
+      Encoding.ASCII.GetBytes(head, 0, head.Length, response, 0);
+      Buffer.BlockCopy(body, 0, response, response.Length - body.Length, body.Length);
+      return response;
     }
 
     static string Reason(int status)
