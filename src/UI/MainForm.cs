@@ -641,7 +641,7 @@ internal sealed class MainForm : Form
 
             // The frame's own glow spills onto the bar strip beneath it.
             using (var light = new SolidBrush(Draw.Alpha(Theme.FrameHigh, 0.14)))
-                g.FillRectangle(light, 0, size.Height - Px(4f), size.Width, Px(4f));
+                g.FillRectangle(light, 0, size.Height - Px(BarHeight), size.Width, Px(BarHeight));
         }
 
         // The old bitmap is disposed only after the new one is complete, so a paint never meets a
@@ -680,15 +680,15 @@ internal sealed class MainForm : Form
             g.FillRectangle(ground, 0, 0, size.Width, size.Height);
         }
 
-        using var forward = new GraphicsPath();
-        forward.AddEllipse(size.Width * -0.10f, size.Height * -0.29f, size.Width * 1.2f, size.Height * 0.9f);
-        using var warmth = new PathGradientBrush(forward)
+        using var ellipse = new GraphicsPath();
+        ellipse.AddEllipse(size.Width * -0.10f, size.Height * -0.29f, size.Width * 1.2f, size.Height * 0.9f);
+        using var warmth = new PathGradientBrush(ellipse)
         {
             CenterColor = Draw.Alpha(Draw.Hex("#20568e"), 0.55),
             SurroundColors = new[] { Draw.Alpha(Draw.Hex("#20568e"), 0) },
             Blend = new Blend { Factors = new float[] { 0, 0, 1 }, Positions = new float[] { 0, 0.3f, 1 } },
         };
-        g.FillPath(warmth, forward);
+        g.FillPath(warmth, ellipse);
     }
 
     /// <summary>
@@ -748,17 +748,17 @@ internal sealed class MainForm : Form
                    Draw.Alpha(Theme.Background, 0), Draw.Alpha(Theme.Background, 0.88), 90))
             g.FillRectangle(fade, 0, horizon, size.Width, size.Height - horizon);
 
-        using var forward = new GraphicsPath();
-        forward.AddEllipse(size.Width * -0.30f, size.Height * -0.33f, size.Width * 1.6f, size.Height * 1.5f);
+        using var ellipse = new GraphicsPath();
+        ellipse.AddEllipse(size.Width * -0.30f, size.Height * -0.33f, size.Width * 1.6f, size.Height * 1.5f);
         // The blend holds the centre fully clear out to half the radius, then darkens to about 82
         // percent black at the rim.
-        using var vignette = new PathGradientBrush(forward)
+        using var vignette = new PathGradientBrush(ellipse)
         {
             CenterColor = Color.FromArgb(0, 0, 0, 0),
             SurroundColors = new[] { Color.FromArgb(209, 0, 0, 0) },
             Blend = new Blend { Factors = new float[] { 0, 1, 1 }, Positions = new float[] { 0, 0.5f, 1 } },
         };
-        g.FillPath(vignette, forward);
+        g.FillPath(vignette, ellipse);
     }
 
     /// <summary>
