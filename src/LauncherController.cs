@@ -230,14 +230,14 @@ namespace Mineza.Launcher {
 
             // Carry the site into the new installation: it's the same
             // website the launcher came from.
-            String extra = this.options.SiteGiven ? CommandLine.Join( new[] { "--site", this.site.Site.AbsoluteUri.TrimEnd( '/' ) } ) : "";
+            String extra = this.options.SiteGiven ? CommandLine.Join( new[] { LauncherOptions.SiteFlag, this.site.Site.AbsoluteUri.TrimEnd( '/' ) } ) : "";
             // Only file errors are caught, so the user can pick another folder; anything else
             // reaches RunCoreAsync as a failure.
             try {
                 String installedExe = FirstInstall.Run( this.launcherExe, this.View.Folder, extra, this.log );
                 // The original arguments are passed on and --install is added, so the new copy
                 // starts the download by itself.
-                this.Restart = CommandLine.StartInfo( installedExe, this.options.Arguments.Concat( new[] { "--install" } ) );
+                this.Restart = CommandLine.StartInfo( installedExe, this.options.Arguments.Concat( new[] { LauncherOptions.InstallFlag } ) );
                 this.SetStatus( "Starting the download…" );
             } catch( Exception error ) when( error is IOException || error is UnauthorizedAccessException ) {
                 this.log.Error( "can't install into " + this.View.Folder, error );
