@@ -23,7 +23,7 @@ namespace Mineza.Launcher
     public static IReadOnlyList<string> RestartArguments(IEnumerable<string> arguments)
     {
       // Earlier "--updated" flags are removed, so restarting again doesn't pile them up.
-      return arguments.Where(argument => argument != "--updated").Concat(new[] { "--updated" }).ToList();
+      return arguments.Where(argument => argument != LauncherOptions.UpdatedFlag).Concat(new[] { LauncherOptions.UpdatedFlag }).ToList();
     }
 
     // Moves the running copy to the first free old-name slot and the new one
@@ -51,10 +51,10 @@ namespace Mineza.Launcher
     public static void DeleteOldCopies(string exe, Log log)
     {
       string folder = Path.GetDirectoryName(exe);
-      string name = System.IO.Path.GetFileName(exe);
+      string name = Path.GetFileName(exe);
       foreach (string stale in Directory.GetFiles(folder, name + "*.old"))
       {
-        string rest = System.IO.Path.GetFileName(stale).Substring(name.Length);
+        string rest = Path.GetFileName(stale).Substring(name.Length);
         // Only "X.old" and "X.N.old" with an integer N are removed; other names matching the
         // pattern stay.
         if (rest != ".old" && (!rest.EndsWith(".old", System.StringComparison.Ordinal)
@@ -62,7 +62,7 @@ namespace Mineza.Launcher
         {
           continue;
         }
-        if (FileOps.TryDelete(stale)) { log.Info("deleted " + System.IO.Path.GetFileName(stale)); }
+        if (FileOps.TryDelete(stale)) { log.Info("deleted " + Path.GetFileName(stale)); }
       }
     }
   }

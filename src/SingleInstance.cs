@@ -52,7 +52,7 @@ namespace Mineza.Launcher
     {
       using (var sha = new System.Security.Cryptography.SHA256Cng())
       {
-        byte[] hash = sha.ComputeHash(System.Text.Encoding.UTF8.GetBytes(data.Root.ToUpperInvariant()));
+        byte[] hash = sha.ComputeHash(Encoding.UTF8.GetBytes(data.Root.ToUpperInvariant()));
         // "Local\\" limits the name to the current session; 16 hex characters are 64 bits of the
         // hash.
         return "Local\\Mineza.Launcher." + FileHash.Hex(hash).Substring(0, 16);
