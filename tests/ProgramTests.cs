@@ -14,7 +14,8 @@ namespace Mineza.Launcher.Tests
             var error = new StringWriter();
             TextWriter before = Console.Error;
             Console.SetError(error);
-            try { Assert.NotEqual(0, Program.Main(arguments.Split(' '))); }
+            Environment.SetEnvironmentVariable("DISPLAY", null); // no screen, so Program.Tell's error box cannot wait for a click
+            try { Assert.Equal(2, Program.Main(arguments.Split(' '))); }
             finally { Console.SetError(before); }
             Assert.Contains(message, error.ToString());
         }
